@@ -1,0 +1,36 @@
+using System.Net;
+using System.Net.Http;
+
+namespace Cloud_Gateway_Connection_Service
+{
+    public class DATEVconnectControl
+    {
+        public bool checkIfDATEVconnectIsRunning(string host)
+        {
+            try
+            {
+                using (HttpClient http = new HttpClient())
+                {
+                    return http.GetAsync("http://" + host + ":58452/datev/api/echo").Result.IsSuccessStatusCode;
+                }
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        }
+
+        public bool detectDATEVnetEnvironment()
+        {
+            try
+            {
+                Dns.GetHostEntry("socks.services.datevnet.de");
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return false;
+            }
+        }
+    }
+}
