@@ -1,5 +1,7 @@
+using System;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 
 namespace Cloud_Gateway_Connection_Service
 {
@@ -14,7 +16,7 @@ namespace Cloud_Gateway_Connection_Service
                     return http.GetAsync("http://" + host + ":58452/datev/api/echo").Result.IsSuccessStatusCode;
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return false;
             }
@@ -27,7 +29,7 @@ namespace Cloud_Gateway_Connection_Service
                 Dns.GetHostEntry("socks.services.datevnet.de");
                 return true;
             }
-            catch (System.Net.Sockets.SocketException)
+            catch (SocketException)
             {
                 return false;
             }

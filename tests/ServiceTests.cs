@@ -121,6 +121,7 @@ namespace Cloud_Gateway_Connection_Service
             finally
             {
                 AppDomain.Unload(domain);
+                File.Delete(config);
             }
         }
 
