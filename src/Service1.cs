@@ -17,6 +17,7 @@ namespace Cloud_Gateway_Connection_Service
         private SshClient client;
         private ForwardedPortRemote port;
         private Timer timer = new Timer();
+        private object connectionLock = new object();
 
         private CloudGatewayConnectionSettings settings;
         private CloudGatewayStatus status;
@@ -39,15 +40,19 @@ namespace Cloud_Gateway_Connection_Service
             this.timer.Elapsed += OnElapsedTime;
             this.timer.Interval = Convert.ToDouble(ReadSetting("vpnCheckInterval"));
             this.timer.Enabled = true;
-            this.connectTunnel();
+            lock (this.connectionLock)
+            {
+                this.connectTunnel();
+            }
         }
 
         protected override void OnStop()
         {
             this.logger.WriteToFile("Disconnecting from Server " + DateTime.Now);
+            this.timer.Enabled = false;
             try { 
-                this.port.Stop();
-                this.client.Disconnect();
+                this.port?.Stop();
+                this.client?.Disconnect();
             } catch (Exception ex)
             {
                 this.logger.WriteToFile("Exception on Disconnect " + ex.ToString() + DateTime.Now);
@@ -57,9 +62,11 @@ namespace Cloud_Gateway_Connection_Service
 
         private void OnElapsedTime(object source, ElapsedEventArgs e)
         {
-            this.sendStatusInformation();
-            this.doConnectionCheck();
-            
+            lock (this.connectionLock)
+            {
+                this.sendStatusInformation();
+                this.doConnectionCheck();
+            }
         }
 
         private void sendStatusInformation()
@@ -72,9 +79,11 @@ namespace Cloud_Gateway_Connection_Service
 
             ServiceController serv = new ServiceController("Datev.Framework.RemoteServiceModel.EnablerService");
             localClientStatus.datevDflServiceRunning = serv.Status == ServiceControllerStatus.Running;
+            serv.Dispose();
 
             ServiceController serv2 = new ServiceController("Datev.Connect.Server");
             localClientStatus.datevDflServiceRunning = serv2.Status == ServiceControllerStatus.Running;
+            serv2.Dispose();
 
 
             bool useDATEVnet = this.datevConnect.detectDATEVnetEnvironment();
@@ -184,7 +193,7 @@ namespace Cloud_Gateway_Connection_Service
                 {
                     serv2.Start();
                 }
-
+                serv2.Dispose();
             }
         }
 
@@ -288,6 +297,7 @@ namespace Cloud_Gateway_Connection_Service
             {
                 this.logger.WriteToFile("Proxy Detail, Host: " + PCI.ProxyHost + ", Port: " + PCI.ProxyPort + ", Type: " + PCI.ProxyType);
             }
+            this.client?.Dispose();
             this.client = new SshClient(PCI);
 
             try
@@ -321,7 +331,7 @@ namespace Cloud_Gateway_Connection_Service
             try
             {
                 var appSettings = ConfigurationManager.AppSettings;
-                string result = appSettings[key] ?? "Not Found";
+                string result = appSettings[key] ?? "";
                 return result;
             }
             catch (ConfigurationErrorsException)
