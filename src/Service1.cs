@@ -330,9 +330,7 @@ namespace Cloud_Gateway_Connection_Service
         {
             try
             {
-                var appSettings = ConfigurationManager.AppSettings;
-                string result = appSettings[key] ?? "";
-                return result;
+                return ConfigurationManager.AppSettings[key] ?? "";
             }
             catch (ConfigurationErrorsException)
             {
